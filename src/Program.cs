@@ -19,8 +19,8 @@ namespace ModifyBuildInformationFile
 			else
 			{
 				var installationSetPath = args[0].TrimStart("/-".ToCharArray());
-				// Lowercasing lets "Install" match the "install" comparison in any letter case.
-				var modificationType = args[1].TrimStart("/-".ToCharArray()).ToLower();
+				// Lowercasing lets "Install" match the "install" comparison in any letter case and culture.
+				var modificationType = args[1].TrimStart("/-".ToCharArray()).ToLowerInvariant();
 				var kind = args[2].TrimStart("/-".ToCharArray());
 				var versionMajor = args[3].TrimStart("/-".ToCharArray());
 				var versionMinor = args[4].TrimStart("/-".ToCharArray());

@@ -35,6 +35,8 @@ namespace ModifyBuildInformationFile.Tests
 		private (int ExitCode, string Output) Run(params string[] args)
 		{
 			var startInfo = new ProcessStartInfo("dotnet") { WorkingDirectory = this.root, RedirectStandardOutput = true };
+			// An installer may run under any culture; a Turkish one lowercases "I" to a dotless "ı".
+			startInfo.Environment["LC_ALL"] = "tr_TR.UTF-8";
 			startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ModifyBuildInformationFile.dll"));
 			foreach (var arg in args)
 			{
