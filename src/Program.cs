@@ -72,13 +72,13 @@ namespace ModifyBuildInformationFile
 				if (productExtensions != null && productExtensions.Count > 0)
 				{
 					// Select the 'SubBuildVersion' attribute value and append it to the identifier.
-					var namedItem = productExtensions[0].Attributes.GetNamedItem("SubBuildVersion");
-					if (namedItem != null && !string.IsNullOrEmpty(namedItem.Value))
+					var subBuildVersionAttribute = productExtensions[0].Attributes.GetNamedItem("SubBuildVersion");
+					if (subBuildVersionAttribute != null && !string.IsNullOrEmpty(subBuildVersionAttribute.Value))
 					{
 						// The identifier gets a sub-build suffix, e.g. major 5, minor 2, patch 3
 						// and SubBuildVersion 17 give "5.2p3b17"; without it the result is
 						// "5.2p3".
-						identifier = string.Format("{0}.{1}p{2}b{3}", versionMajor, versionMinor, patchNumber, namedItem.Value);
+						identifier = string.Format("{0}.{1}p{2}b{3}", versionMajor, versionMinor, patchNumber, subBuildVersionAttribute.Value);
 					}
 				}
 			}
