@@ -36,7 +36,7 @@ namespace ModifyBuildInformationFile
 
 			if (showHelp)
 			{
-				System.Console.WriteLine("Console Application Tool, with which the Build Information File can be modified." + Environment.NewLine +
+				Console.WriteLine("Console Application Tool, with which the Build Information File can be modified." + Environment.NewLine +
 					"Usage:" + Environment.NewLine +
 					"    ModifyBuildInformationFile.exe InstallationPath ModificationType Kind VersionMajor VersionMinor PatchNumber ProductName" + Environment.NewLine +
 					"        InstallationPath: Path to the Installation" + Environment.NewLine +
